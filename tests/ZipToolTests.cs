@@ -34,7 +34,7 @@ namespace Bee.BuildTools.Tests
             contents.AddFileToArchive("b.txt", "sub/b.txt", Uncompressed);
 
             var archive = ZipTool.SetupPack("out/files." + extension, contents);
-            var unpacked = ZipTool.SetupUnpack(archive, "out/unpacked");
+            ZipTool.SetupUnpack(archive, "out/unpacked");
 
             Assert.Equal(new[] {"out/unpacked/a.txt", "out/unpacked/sub/b.txt"}, Directory.GetFiles("out/unpacked", "*", SearchOption.AllDirectories).Order());
             Assert.Equal(new string('a', 1000), File.ReadAllText("out/unpacked/a.txt"));
