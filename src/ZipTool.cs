@@ -122,7 +122,7 @@ namespace Bee.BuildTools
                 : "rm -rf " + targetDirectory.InQuotes(SlashMode.Native);
             
             Setup7zInvocation("UnpackZip",
-                new[] {"x", zipFile.InQuotes(), $@"-o" + targetDirectory.InQuotes()},
+                new[] {"x", zipFile.InQuotes(), "-o" + targetDirectory.InQuotes()},
                 targetDirectory.AsEnumerable(),
                 zipFile.AsEnumerable(),
                 prevent7zFromOverwritingOlderOrSameFiles
@@ -249,9 +249,9 @@ namespace Bee.BuildTools
                 implicitInputs.Add(renameListFile);
             }
 
-            Setup7zInvocations("PackZip", invocations.ToArray(),
+            Setup7zInvocations("PackZip", invocations,
                 targetArchiveFile.AsEnumerable(),
-                implicitInputs.ToArray(),
+                implicitInputs,
                 prevent7zFromAddingAlreadyExistingFiles
             );
             return targetArchiveFile;
