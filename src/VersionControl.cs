@@ -5,7 +5,6 @@ using System.Text.RegularExpressions;
 using Bee.Core;
 using Bee.Tools;
 using NiceIO;
-using static NiceIO.Extensions;
 
 
 namespace Bee.BuildTools
